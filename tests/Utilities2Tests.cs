@@ -7,7 +7,7 @@ namespace Tests
         [Fact]
         public void GetString_ReturnsInputUnchanged()
         {
-            string input = "中文 text 1";
+            string input = " 中文 text 1 ";
 
             Assert.Equal(input, ClassLibrary1.Utilities2.GetString(input));
         }
