@@ -334,17 +334,18 @@ namespace Updater
                 {
                     // GetProcessById throws ArgumentException when the id no longer exists. That
                     // is treated as the client having exited already.
-                    Process p = Process.GetProcessById(processId);
-
-                    while (!p.HasExited)
+                    using (Process p = Process.GetProcessById(processId))
                     {
-                        cancellationToken.ThrowIfCancellationRequested();
-
-                        bool exited = p.WaitForExit(300);
-
-                        if (exited)
+                        while (!p.HasExited)
                         {
-                            break;
+                            cancellationToken.ThrowIfCancellationRequested();
+
+                            bool exited = p.WaitForExit(300);
+
+                            if (exited)
+                            {
+                                break;
+                            }
                         }
                     }
                 }
@@ -402,7 +403,7 @@ namespace Updater
 
         /// <summary>
         /// The source is copied to ".new" first, so a failed copy leaves the target intact. Then
-        /// target moves to ".bak", ".new" moves to target, and ".bak" is deleted.
+        /// target moves to ".bak", ".new" moves to target, and ".bak" is deleted if it can be.
         /// </summary>
         private void ReplaceSingleFile(UpdaterPendingFileInfo file)
         {
@@ -440,8 +441,16 @@ namespace Updater
 
                 File.Move(newPath, targetPath);
 
-                if (File.Exists(bakPath))
-                    File.Delete(bakPath);
+                // The new file is already in place, so a .bak that cannot be deleted is left behind;
+                // the next run deletes it before its own swap.
+                try
+                {
+                    if (File.Exists(bakPath))
+                        File.Delete(bakPath);
+                }
+                catch
+                {
+                }
             }
             catch
             {
@@ -529,7 +538,8 @@ namespace Updater
                 : productName + " 软件更新";
         }
         /// <summary>
-        /// Does nothing when client_exe is empty or missing. UseShellExecute starts it as a
+        /// Does nothing when client_exe is empty, missing or outside program_dir, because Close can
+        /// run after the manifest was rejected. UseShellExecute starts it as a
         /// separate process that is not tied to the updater.
         /// </summary>
         private void RestartClient(UpdaterManifest manifest)
@@ -538,6 +548,9 @@ namespace Updater
                 return;
 
             if (!File.Exists(manifest.client_exe))
+                return;
+
+            if (string.IsNullOrWhiteSpace(manifest.program_dir) || !IsPathWithinDirectory(manifest.client_exe, manifest.program_dir))
                 return;
 
             SetStatus("Restarting application...", "正在重启主程序...");
