@@ -1,3 +1,3 @@
-#:project ../001_ClassLibrary1/ClassLibrary1.csproj
+#:project ../ClassLibrary1/ClassLibrary1.csproj
 
 System.Console.WriteLine(ClassLibrary1.Utilities2.GetString(args[0]));
