@@ -115,7 +115,7 @@ namespace Updater
                 {
                     // This reads the shared Global default, which is "zh-CN", so without --lang
                     // the interface is Chinese.
-                    _isEnglish = Updater.DataModels.Global.m_instance.m_strCurrentLanguage == "en-US";
+                    _isEnglish = Global.m_instance.m_strCurrentLanguage == "en-US";
                 }
                 catch
                 {
@@ -340,9 +340,7 @@ namespace Updater
                         {
                             cancellationToken.ThrowIfCancellationRequested();
 
-                            bool exited = p.WaitForExit(300);
-
-                            if (exited)
+                            if (p.WaitForExit(300))
                             {
                                 break;
                             }
@@ -370,17 +368,15 @@ namespace Updater
                     cancellationToken.ThrowIfCancellationRequested();
 
                     UpdaterPendingFileInfo file = manifest.files[i];
-                    string statusCn = "正在替换文件：" + file.name;
-                    string statusEn = "Replacing file: " + file.name;
-                    Dispatcher.Invoke(new Action(() => {  SetStatus(statusEn, statusCn); }));
-                    
+                    SetStatus("Replacing file: " + file.name, "正在替换文件：" + file.name);
+
                     VerifyFileSha256IfNeeded(file);
                     ReplaceSingleFile(file);
 
                     // Maps the file count onto the 15–95 range. Example: with 4 files, after the
                     // 2nd file the progress is 15 + 2*80/4 = 55.
                     double percent = 15 + ((i + 1) * 80.0 / total);
-                    Dispatcher.Invoke(new Action(() => {  SetProgress(percent); }));
+                    SetProgress(percent);
                 }
             }, cancellationToken);
         }
