@@ -425,14 +425,14 @@ namespace Updater
 
             // Set only after the original has actually moved to ".bak". The rollback restores from
             // ".bak" only in that case, so it never moves back a stale backup.
-            bool backupRequired = false;
+            bool backupCreated = false;
 
             try
             {
                 if (File.Exists(targetPath))
                 {
                     File.Move(targetPath, bakPath);
-                    backupRequired = true;
+                    backupCreated = true;
                 }
 
                 File.Move(newPath, targetPath);
@@ -463,7 +463,7 @@ namespace Updater
 
                 try
                 {
-                    if (backupRequired && File.Exists(bakPath) && !File.Exists(targetPath))
+                    if (backupCreated && File.Exists(bakPath) && !File.Exists(targetPath))
                     {
                         File.Move(bakPath, targetPath);
                     }
